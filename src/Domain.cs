@@ -2,6 +2,12 @@ using System.Text.Json;
 
 namespace NorviRix;
 
+public sealed record Signal(bool? v);
+public sealed record Lifecycle(string state);
+public sealed record NextStep(string? text);
+public sealed record Current(string? role, string? cli, string? model);
+public sealed record TaskTime(string? last_activity_at, string? created_at, double? active_elapsed_s);
+
 public sealed record BoardItem(string uid, string title, string? title_alias, string project, string status,
     string? status_reason, Dictionary<string, Signal> signals, Lifecycle? lifecycle, NextStep? next,
     Current? current, TaskTime? time)

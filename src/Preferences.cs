@@ -19,6 +19,18 @@ public sealed class Preferences
     public int Interval { get; set; } = 60;
     public bool ShowCount { get; set; } = true;
     public string Theme { get; set; } = "system";
+    public static Preferences Load()
+    {
+        // A missing or unreadable file gives the defaults.
+        try
+        {
+            return JsonSerializer.Deserialize<Preferences>(File.ReadAllText(FilePath)) ?? new Preferences();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return new Preferences();
+        }
+    }
     public void Save()
     {
         Directory.CreateDirectory(DirectoryPath);
