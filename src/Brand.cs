@@ -30,7 +30,9 @@ public static class Brand
             graphics.DrawLine(pen, size * 0.3f, size * 0.4f, size * 0.7f, size * 0.4f);
             graphics.DrawLine(pen, size * 0.3f, size * 0.6f, size * 0.55f, size * 0.6f);
         }
-        // An icon file with one PNG image: the Icon keeps its own copy of the data and its handle.
+        // An icon file with one PNG image, which the Icon copies and owns with its handle. Header:
+        // reserved, type 1 (icon), one image; entry: width, height, no palette, one plane, 32 bits,
+        // the image's length and its offset after these 22 bytes.
         using var png = new MemoryStream();
         bitmap.Save(png, ImageFormat.Png);
         using var file = new MemoryStream();

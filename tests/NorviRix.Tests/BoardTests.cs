@@ -48,7 +48,7 @@ public class BoardTests
             lifecycle is null ? null : new Lifecycle(lifecycle), null, null, null);
 
     [Fact]
-    public void LifecycleDecidesOpennessAndLabels()
+    public void OpennessLabelAndProgressRules()
     {
         Assert.True(Item("done", "open").IsOpen);
         Assert.False(Item("done").IsOpen);
@@ -59,6 +59,8 @@ public class BoardTests
         Assert.Equal("静默待核", Item("active", null, "silent").Label);
         Assert.Equal("待核对", Item("done", "open").Label);
         Assert.Equal("待核", Item("unknown").Label);
+        Assert.Equal("执行信息待核 · 耗时未知", Item("active", null, "in_flight").Progress);
+        Assert.Equal("详情见控制台", Item("active").Progress);
     }
 
     [Fact]
@@ -71,6 +73,5 @@ public class BoardTests
         Assert.True((Item("done", "open") with { signals = answered }).NeedsHost);
         Assert.True((Item("pending") with { signals = answered }).NeedsHost);
         Assert.True((Item("active", "accepted") with { signals = answered }).NeedsHost);
-        Assert.Equal("执行信息待核 · 耗时未知", Item("active", null, "in_flight").Progress);
     }
 }
