@@ -1,13 +1,4 @@
-using System.Net.Http;
-using System.Runtime;
 using System.Text.RegularExpressions;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Media.TextFormatting;
-using Microsoft.Win32;
 
 namespace NorviRix;
 

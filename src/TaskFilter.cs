@@ -1,12 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using Button = System.Windows.Controls.Button;
-using CheckBox = System.Windows.Controls.CheckBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using ListBox = System.Windows.Controls.ListBox;
-using TextBox = System.Windows.Controls.TextBox;
-using UniformGrid = NorviRix.UniformGridCompat;
-
 namespace NorviRix;
 
 /// <summary>
