@@ -1,8 +1,6 @@
 namespace NorviRix;
 
-#region class PixelFrame
 /// <summary>
 /// Equality compares all four values; sizes are stored unchecked, even negative.
 /// </summary>
 public readonly record struct PixelFrame(int X, int Y, int Width, int Height);
-#endregion
