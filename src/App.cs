@@ -32,10 +32,9 @@ public sealed class App : System.Windows.Application
     // Closing the panel must not end the process; the app lives in the tray and only the Exit menu
     // item or a second instance calls Shutdown.
     ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;Trace("startup");
-    bool first;
     // The mutex is owned only by the first instance; its name is per session, so each signed-in
     // user gets their own tray.
-    mutex = new Mutex(true, "Local\\NorviRix.Tray.0", out first);
+    mutex = new Mutex(true, "Local\\NorviRix.Tray.0", out bool first);
     activation = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\NorviRix.Tray.Activate");
     // A second instance signals the running one to open its panel, then exits before creating a
     // tray or timers.

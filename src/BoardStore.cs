@@ -45,7 +45,7 @@ public sealed class BoardStore : IDisposable
                 try
                 {
                     await socket.ConnectAsync(new IPEndPoint(host, context.DnsEndPoint.Port), token);
-                    return (Stream)new NetworkStream(socket, ownsSocket: true);
+                    return new NetworkStream(socket, ownsSocket: true);
                 }
                 catch
                 {
